@@ -8,7 +8,6 @@ using log4net;
 using log4net.Config;
 using Newtonsoft.Json;
 using tr.gov.tubitak.uekae.esya.api.asn.x509;
-using tr.gov.tubitak.uekae.esya.api.certificate.validation.provider.task;
 using tr.gov.tubitak.uekae.esya.api.common.crypto;
 using tr.gov.tubitak.uekae.esya.api.common.util;
 using tr.gov.tubitak.uekae.esya.api.smartcard.pkcs11;
@@ -18,7 +17,6 @@ using tr.gov.tubitak.uekae.esya.api.xmlsignature.document;
 using tr.gov.tubitak.uekae.esya.api.xmlsignature.model;
 using tr.gov.tubitak.uekae.esya.api.xmlsignature.model.keyinfo;
 using tr.gov.tubitak.uekae.esya.api.xmlsignature.model.xades;
-using tr.gov.tubitak.uekae.esya.api.xmlsignature.verify;
 using Convert = System.Convert;
 
 namespace dalnoRix.SELTATIA
@@ -29,7 +27,7 @@ namespace dalnoRix.SELTATIA
     /// smartCardList and smartCardCertList are keyed by slot order, so a Terminals index equals a
     /// slot index only when each card yields exactly one certificate.
     /// </summary>
-    internal class ProSigner
+    public class ProSigner
     {
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
