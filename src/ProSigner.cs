@@ -134,7 +134,7 @@ namespace dalnoRix.SELTATIA
 
         /// <summary>
         /// Reads the Terminal at selectedCard, which is never assigned and so stays 0; Card and
-        /// SerialNumber on Terminal entries are never set by this class.
+        /// SerialNumber are set where the cards are read.
         /// </summary>
         public IBaseSmartCard GetBasicSmartCard()
         {
@@ -194,14 +194,19 @@ namespace dalnoRix.SELTATIA
 
             var cards = SmartOp.findCardTypesAndSlots();
             log.Info("Slot sayısı : " + cards.Count);
+            mSlotCount = cards.Count;
+
+            // A repeated call (after SetPinCode) reads every card again, keyed from 0.
+            smartCardList.Clear();
+            smartCardCertList.Clear();
+            Terminals.Clear();
 
             foreach (var card in cards)
             {
                 log.Info(card.getmObj1() + " için işlem başlıyor");
 
-                // Guards against a repeated call where the index is already taken; note
-                // smartCardCertList is not cleared, so its Add below would throw on a duplicate
-                // key.
+                // Guards against a repeated call where the index is already taken; the lists are
+                // cleared above, so it no longer is.
                 if (smartCardList.ContainsKey(smartCardIndex))
                 {
                     smartCardList.Remove(smartCardIndex);
@@ -278,7 +283,8 @@ namespace dalnoRix.SELTATIA
                     EndDate = endDate.ToString(),
                     SlotID = "",
                     CardType = "",
-                    SerialNumber = ""
+                    SerialNumber = StringUtil.ToString(smartCardList[index].getSerial()),
+                    Card = smartCardList[index]
                 };
 
                 Terminals.Add(new_obj);
@@ -319,7 +325,8 @@ namespace dalnoRix.SELTATIA
                         EndDate = endDate.ToString(),
                         SlotID = "",
                         CardType = "",
-                        SerialNumber = ""
+                        SerialNumber = StringUtil.ToString(smartCardList[index].getSerial()),
+                        Card = smartCardList[index]
                     };
 
                     Terminals.Add(new_obj);
@@ -386,42 +393,6 @@ namespace dalnoRix.SELTATIA
 
             log.Info("Kart üzerindeki sertifika sayısı : " + list.Count);
 
-
-            // Each call appends the certificates again, so the shared list and Terminals grow on
-            // every signing; First() below still picks the original certificate.
-            foreach (var cert in list)
-            {
-                log.Info("Sertifika okuma işlemi başladı.");
-
-                var sertificate = new ECertificate(cert);
-
-                smartCardCertList[index].Add(sertificate);
-
-                log.Info("Sertifika listeye eklendi.");
-
-
-                var endDate = sertificate.getNotAfter();
-                var title = sertificate.getSubject().getCommonNameAttribute();
-                var tax_number = sertificate.getSubject().getSerialNumberAttribute();
-
-                var displayname = title;
-
-                log.Info("Terminal ekleme başlıyor");
-
-                var new_obj = new Terminal
-                {
-                    Title = title,
-                    TaxNumber = tax_number,
-                    DisplayName = tax_number + " - " + displayname,
-                    Certificates = smartCardCertList[index],
-                    EndDate = endDate.ToString(),
-                    SlotID = "",
-                    CardType = "",
-                    SerialNumber = ""
-                };
-
-                Terminals.Add(new_obj);
-            }
 
             var signingCertificate = Terminals[index].Certificates.First();
 
