@@ -6,7 +6,6 @@ using System;
 using System.Formats.Asn1;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml.Linq;
 using Org.BouncyCastle.Security;

@@ -16,14 +16,9 @@ using tr.gov.tubitak.uekae.esya.api.certificate.validation.policy;
 using tr.gov.tubitak.uekae.esya.api.common.crypto;
 using tr.gov.tubitak.uekae.esya.api.crypto.alg;
 using tr.gov.tubitak.uekae.esya.api.xmlsignature.document;
-using tr.gov.tubitak.uekae.esya.api.xmlsignature.model;
-using tr.gov.tubitak.uekae.esya.api.xmlsignature.model.keyinfo;
 using tr.gov.tubitak.uekae.esya.api.xmlsignature.model.xades;
 using KeyInfo = tr.gov.tubitak.uekae.esya.api.xmlsignature.model.keyinfo.KeyInfo;
-using KeyValue = tr.gov.tubitak.uekae.esya.api.xmlsignature.model.keyinfo.KeyValue;
-using Reference = tr.gov.tubitak.uekae.esya.api.xmlsignature.model.Reference;
 using SignedInfo = tr.gov.tubitak.uekae.esya.api.xmlsignature.model.SignedInfo;
-using Transform = tr.gov.tubitak.uekae.esya.api.xmlsignature.model.Transform;
 
 namespace tr.gov.tubitak.uekae.esya.api.xmlsignature.config
 {
