@@ -1,6 +1,5 @@
 using System;
 using dalnoRix.SELTATIA;
-using tr.gov.tubitak.uekae.esya.api.asn.x509;
 
 // Lists the card readers and their certificates, verifies the signed XML file named on the command line,
 // and lists the terminals that ProSigner reads.
@@ -9,7 +8,7 @@ try
     foreach (var card in SmartCardManager.GetInstance(-1).GetSmartCards())
     {
         Console.WriteLine(card.TerminalName + " Slot: " + card.Slot + " Type: " + card.Type.getName());
-        foreach (var certificate in card.GetCertificate(0) == null ? new ECertificate[0] : card.GetCertificates())
+        foreach (var certificate in card.GetCertificates())
             Console.WriteLine("  " + certificate.asX509Certificate2().Subject);
     }
 }

@@ -88,7 +88,7 @@ namespace dalnoRix.SELTATIA
                 // instance is rebuilt to pick it up.
                 if (mSCManager.GetSlotCount() < SmartOp.getCardTerminals().Length)
                 {
-                    mSCManager = null;
+                    Reset();
                     return GetInstance(path);
                 }
 
@@ -101,7 +101,7 @@ namespace dalnoRix.SELTATIA
                 }
                 catch (SmartCardException)
                 {
-                    mSCManager = null;
+                    Reset();
                     return GetInstance(path);
                 }
 
@@ -109,7 +109,7 @@ namespace dalnoRix.SELTATIA
                 // certificates are stale and everything is reread.
                 if (!mSCManager.GetSelectedSerialNumber().Equals(serialNumberStr))
                 {
-                    mSCManager = null;
+                    Reset();
                     return GetInstance(path);
                 }
 
@@ -119,7 +119,7 @@ namespace dalnoRix.SELTATIA
             {
                 // The failure came from reading terminals themselves; clearing first means the
                 // next call starts fresh instead of reusing a broken instance.
-                mSCManager = null;
+                Reset();
                 throw;
             }
         }
@@ -134,10 +134,13 @@ namespace dalnoRix.SELTATIA
 
         /// <summary>
         /// Reads the Terminal at selectedCard, which is never assigned and so stays 0; Card and
-        /// SerialNumber are set where the cards are read.
+        /// SerialNumber are set where the cards are read. With no Terminal it throws
+        /// SmartCardException, as for a card that no longer answers.
         /// </summary>
         public IBaseSmartCard GetBasicSmartCard()
         {
+            if (selectedCard >= Terminals.Count)
+                throw new SmartCardException("Akıllı kart bulunamadı");
             return Terminals[selectedCard].Card;
         }
 
@@ -152,12 +155,31 @@ namespace dalnoRix.SELTATIA
         }
 
         /// <summary>
-        /// Resets SCManager.
+        /// Resets SCManager, closing the card sessions that it opened.
         /// </summary>
         [MethodImpl(MethodImplOptions.Synchronized)]
         public static void Reset()
         {
+            if (mSCManager != null) mSCManager.CloseSessions();
             mSCManager = null;
+        }
+
+        /// <summary>
+        /// A card that no longer answers may fail to close; that is only logged.
+        /// </summary>
+        private void CloseSessions()
+        {
+            foreach (var hardware in smartCardList.Values)
+            {
+                try
+                {
+                    hardware.closeSession();
+                }
+                catch (Exception ex)
+                {
+                    log.Error(ex);
+                }
+            }
         }
 
 
@@ -196,7 +218,9 @@ namespace dalnoRix.SELTATIA
             log.Info("Slot sayısı : " + cards.Count);
             mSlotCount = cards.Count;
 
-            // A repeated call (after SetPinCode) reads every card again, keyed from 0.
+            // A repeated call (after SetPinCode) closes the sessions it opened before and reads
+            // every card again, keyed from 0.
+            CloseSessions();
             smartCardList.Clear();
             smartCardCertList.Clear();
             Terminals.Clear();
@@ -380,23 +404,23 @@ namespace dalnoRix.SELTATIA
 
 
         /// <summary>
-        /// index is used both as a slot key and as a Terminals index, so it must point at a slot
-        /// with a single certificate for both to name the same card.
+        /// index is a Terminals index; the card is that Terminal's own, so it holds the
+        /// certificate that signs.
         /// </summary>
         public string SignFile(int index, string xmlPath, string pinCode)
         {
             var cfgFilePath = Path.Combine(basePath, "config", "xmlsignature-config.xml");
 
             // A wrong PIN throws here before any file is read.
-            smartCardList[index].login(pinCode);
-            var list = smartCardList[index].getSignatureCertificates();
+            Terminals[index].Card.login(pinCode);
+            var list = Terminals[index].Card.getSignatureCertificates();
 
             log.Info("Kart üzerindeki sertifika sayısı : " + list.Count);
 
 
             var signingCertificate = Terminals[index].Certificates.First();
 
-            var signer = smartCardList[index].getSigner(signingCertificate, Algorithms.SIGNATURE_RSA_SHA256);
+            var signer = Terminals[index].Card.getSigner(signingCertificate, Algorithms.SIGNATURE_RSA_SHA256);
             log.Info(signer.ToString());
 
             var ctx = new Context(basePath);

@@ -28,6 +28,7 @@ namespace dalnoRix.SELTATIA
         private int _readerIndex = -1;
         private IBaseSmartCard _baseSmartCard;
         protected BaseSigner Signer;
+        private ECertificate _signerCertificate;
         private readonly SmartCardInfo[] _smartCards;
         private SmartCardInfo _smartCard;
 
@@ -195,11 +196,13 @@ namespace dalnoRix.SELTATIA
         [MethodImpl(MethodImplOptions.Synchronized)]
         public static SmartCardManager GetInstance(int readerIndex)
         {
-            // readerIndex -1 forces a full rescan; the recursive calls below use it so they always
-            // rebuild instead of looping.
+            // readerIndex -1 forces a full rescan; the recursive calls below reset the instance
+            // first, so they rebuild and select the requested reader instead of looping.
             if (_scManager == null || readerIndex == -1)
             {
+                Reset();
                 _scManager = new SmartCardManager();
+                if (readerIndex != -1) _scManager.SelectSmartCard(readerIndex);
                 return _scManager;
             }
             try
@@ -210,42 +213,40 @@ namespace dalnoRix.SELTATIA
                 if (_scManager.GetSlotCount() >= ESSmart.ListReaders().Length)
                 {
                     // Switching reader reopens a session on the new one; keeping the same reader
-                    // reuses the existing session without rechecking its serial.
-                    if (readerIndex != _scManager.GetReaderIndex())
+                    // reuses the existing session once its card's serial is the one selected.
+                    string serialNumberStr;
+                    try
                     {
-                        string serialNumberStr;
-                        try
-                        {
+                        if (readerIndex != _scManager.GetReaderIndex())
                             _scManager.SelectSmartCard(readerIndex);
-                            serialNumberStr = StringUtil.ToString(_scManager.GetBasicSmartCard().getSerial());
-                        }
-                        catch (SmartCardException)
-                        {
-                            Logger.Debug("Card removed");
-                            _scManager = null;
-                            return GetInstance(-1);
-                        }
-                        // SelectSmartCard has just stored this same serial, so this comparison
-                        // matches whenever selection succeeded.
-                        if (!_scManager.GetSelectedSerialNumber().Equals(serialNumberStr))
-                        {
-                            Logger.Debug("Serial number changed. New card is placed to system");
-                            _scManager = null;
-                            return GetInstance(-1);
-                        }
+                        serialNumberStr = StringUtil.ToString(_scManager.GetBasicSmartCard().getSerial());
+                    }
+                    catch (SmartCardException)
+                    {
+                        Logger.Debug("Card removed");
+                        Reset();
+                        return GetInstance(readerIndex);
+                    }
+                    // After a new selection SelectSmartCard has just stored this same serial; on
+                    // the same reader a swapped card gives another one.
+                    if (!_scManager.GetSelectedSerialNumber().Equals(serialNumberStr))
+                    {
+                        Logger.Debug("Serial number changed. New card is placed to system");
+                        Reset();
+                        return GetInstance(readerIndex);
                     }
                     return _scManager;
                 }
                 else
                 {
                     Logger.Debug("New card pluged in to system");
-                    _scManager = null;
-                    return GetInstance(-1);
+                    Reset();
+                    return GetInstance(readerIndex);
                 }
             }
             catch (SmartCardException)
             {
-                _scManager = null;
+                Reset();
                 throw;
             }
             finally
@@ -307,9 +308,13 @@ namespace dalnoRix.SELTATIA
         [MethodImpl(MethodImplOptions.Synchronized)]
         public BaseSigner GetSigner(string aCardPin, ECertificate aCert, string algoritm)
         {
-            // Reuses the cached signer when its algorithm string contains the digest name without
-            // hyphens, e.g. "SHA-256" becomes "SHA256"; the certificate is not compared, so a
-            // cached signer is returned even for a different aCert.
+            // Reuses the cached signer for the same aCert when its algorithm string contains the
+            // digest name without hyphens, e.g. "SHA-256" becomes "SHA256".
+            if (!Equals(aCert, _signerCertificate))
+            {
+                Signer = null;
+                _signerCertificate = aCert;
+            }
             if (Signer != null && Signer.getSignatureAlgorithmStr().Contains(algoritm.Replace("-", "")))
                 return Signer;
             // Requires a card selected through GetInstance with a reader index; otherwise
@@ -371,11 +376,12 @@ namespace dalnoRix.SELTATIA
         }
 
         /// <summary>
-        /// Resets SCManager.
+        /// Resets SCManager, closing its card session.
         /// </summary>
         [MethodImpl(MethodImplOptions.Synchronized)]
         public static void Reset()
         {
+            if (_scManager != null) _scManager.Destroy();
             _scManager = null;
         }
 
@@ -395,6 +401,8 @@ namespace dalnoRix.SELTATIA
             {
                 _baseSmartCard.closeSession();
             }
+            // The cached signer belongs to the closed session.
+            Signer = null;
             _smartCard = _smartCards[index];
             _baseSmartCard = new P11SmartCard(_smartCard.Type);
             _baseSmartCard.openSession(_smartCard.Slot);
@@ -407,7 +415,7 @@ namespace dalnoRix.SELTATIA
     public class SmartCardInfo
     {
         /// <summary>
-        /// Created on the first AddCertificate; until then GetCertificates throws and
+        /// Created on the first AddCertificate; until then GetCertificates is empty and
         /// GetCertificate returns null.
         /// </summary>
         List<ECertificate> CertificateList { get; set; }
@@ -433,7 +441,7 @@ namespace dalnoRix.SELTATIA
 
         public ECertificate[] GetCertificates()
         {
-            return CertificateList.ToArray();
+            return CertificateList != null ? CertificateList.ToArray() : new ECertificate[0];
         }
 
     }

@@ -54,7 +54,9 @@ namespace dalnoRix.SELTATIA.Tests
 
             Assert.Equal(expected, signer.TerminalList().Select(t => t.DisplayName));
             Assert.Equal(Pki.Firma.NotAfter.ToString(), signer.TerminalList()[1].EndDate);
+            var card = signer.GetBasicSmartCard();
             signer.SetPinCode(Pki.Pin).ReadTerminals2();
+            Assert.Throws<SmartCardException>(() => card.getSerial());
             Assert.Equal(expected, signer.TerminalList().Select(t => t.DisplayName));
             Assert.Equal(new[] { 0, 1, 2, 3 }, signer.GetCertificates().Keys);
         }
@@ -84,12 +86,16 @@ namespace dalnoRix.SELTATIA.Tests
         [Fact]
         public void CounterSignsWithTheChosenCard()
         {
-            Pki.UseCards(Pki.Cards);
+            var cards = Pki.Temp();
+            Pki.Card(Path.Combine(cards, "Reader0"), Pki.Expired, Pki.Ali);
+            Pki.Card(Path.Combine(cards, "Reader1"), Pki.Firma);
+            Pki.UseCards(cards);
             var signer = BehindLicence().SetPinCode(Pki.Pin).ReadTerminals2();
             var terminals = signer.TerminalList().ToList();
 
             var path = Path.Combine(Pki.Temp(), "imzali.xml");
-            File.WriteAllBytes(path, Convert.FromBase64String(signer.SignFile(1, Pki.SignedXml(Pki.Ali, true), Pki.Pin)));
+            var index = signer.GetCertIndex("2222222222");
+            File.WriteAllBytes(path, Convert.FromBase64String(signer.SignFile(index, Pki.SignedXml(Pki.Ali, true), Pki.Pin)));
 
             Assert.Equal(terminals, signer.TerminalList());
             var (valid, report) = VerifyService.VerifyXML(path);
@@ -131,14 +137,21 @@ namespace dalnoRix.SELTATIA.Tests
             Assert.Throws<InvalidOperationException>(() => ProSigner.GetInstance(Pki.Licenced));
 
             Directory.Delete(Path.Combine(cards, "Reader1"), true);
+            signer = BehindLicence();
             SetInstance(signer);
             Assert.Same(signer, ProSigner.GetInstance(Pki.Licenced));
             Directory.Delete(Path.Combine(cards, "Reader0"), true);
             Pki.Card(Path.Combine(cards, "Reader0"), Pki.Firma);
             Assert.Throws<InvalidOperationException>(() => ProSigner.GetInstance(Pki.Licenced));
 
+            signer = BehindLicence();
             SetInstance(signer);
             ProSigner.Reset();
+            Assert.Throws<SmartCardException>(() => signer.GetBasicSmartCard().getSerial());
+            Assert.Throws<InvalidOperationException>(() => ProSigner.GetInstance(Pki.Licenced));
+
+            Directory.Delete(Path.Combine(cards, "Reader0"), true);
+            SetInstance(BehindLicence());
             Assert.Throws<InvalidOperationException>(() => ProSigner.GetInstance(Pki.Licenced));
         }
     }

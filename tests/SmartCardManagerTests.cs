@@ -40,8 +40,18 @@ namespace dalnoRix.SELTATIA.Tests
         [Fact]
         public void SelectedCardSignsWithItsPinAndLogsInAgainAfterLogout()
         {
-            Pki.UseCards(Pki.Cards);
-            SmartCardManager.GetInstance(-1);
+            var cards = Pki.Temp();
+            Pki.Card(Path.Combine(cards, "Reader0"), Pki.Ali, Pki.Expired);
+            Pki.Card(Path.Combine(cards, "Reader1"), Pki.Firma);
+            Pki.UseCards(cards);
+            SmartCardManager.Reset();
+            var first = SmartCardManager.GetInstance(0);
+            first.GetSigner(Pki.Pin, first.GetSignatureCertificate(0), "SHA-256");
+            Assert.True(Pki.Expired.GetRSAPublicKey().VerifyData(Data, first.GetSigner(Pki.Pin,
+                first.GetSignatureCertificate(1), "SHA-256").sign(Data), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+            SmartCardManager.GetInstance(1);
+            Assert.Throws<SmartCardException>(() =>
+                SmartCardManager.GetInstance(0).GetSigner("0000", first.GetSignatureCertificate(1), "SHA-256"));
 
             var manager = SmartCardManager.GetInstance(1);
             var certificate = manager.GetSignatureCertificate(0);
@@ -52,8 +62,12 @@ namespace dalnoRix.SELTATIA.Tests
                 RSASignaturePadding.Pkcs1));
             manager.Logout();
             Assert.Throws<SmartCardException>(() => manager.GetSigner("0000", certificate, "SHA-512"));
-            manager.Destroy();
-            Assert.NotSame(manager, SmartCardManager.GetInstance(1));
+            Directory.Delete(Path.Combine(cards, "Reader1"), true);
+            Pki.Card(Path.Combine(cards, "Reader1"), Pki.Ali);
+            var swapped = SmartCardManager.GetInstance(1);
+            Assert.Equal(Pki.Ali.RawData, swapped.SelectSmartCard().Single().asX509Certificate2().RawData);
+            swapped.Destroy();
+            Assert.NotSame(swapped, SmartCardManager.GetInstance(1));
         }
 
         [Fact]
