@@ -35,7 +35,7 @@ namespace dalnoRix.SELTATIA
         private readonly List<Terminal> Terminals;
 
         private String currentPinCode = "";
-        private static ProSigner mSCManager;
+        private static ProSigner mInstance;
         private int mSlotCount;
         private readonly int selectedCard;
         private readonly Dictionary<int, P11SmartCard> smartCardList;
@@ -76,17 +76,17 @@ namespace dalnoRix.SELTATIA
         [MethodImpl(MethodImplOptions.Synchronized)]
         public static ProSigner GetInstance(String path)
         {
-            if (mSCManager == null)
+            if (mInstance == null)
             {
-                mSCManager = new ProSigner(path);
-                return mSCManager;
+                mInstance = new ProSigner(path);
+                return mInstance;
             }
 
             try
             {
                 // More terminals than at construction means a reader or card was added, so the
                 // instance is rebuilt to pick it up.
-                if (mSCManager.GetSlotCount() < SmartOp.getCardTerminals().Length)
+                if (mInstance.GetSlotCount() < SmartOp.getCardTerminals().Length)
                 {
                     Reset();
                     return GetInstance(path);
@@ -97,7 +97,7 @@ namespace dalnoRix.SELTATIA
                 {
                     // A card that no longer answers throws SmartCardException; the instance is
                     // dropped and rebuilt rather than failing the call.
-                    serialNumberStr = StringUtil.ToString(mSCManager.GetBasicSmartCard().getSerial());
+                    serialNumberStr = StringUtil.ToString(mInstance.GetBasicSmartCard().getSerial());
                 }
                 catch (SmartCardException)
                 {
@@ -107,13 +107,13 @@ namespace dalnoRix.SELTATIA
 
                 // A different serial means the card was swapped in the same reader, so cached
                 // certificates are stale and everything is reread.
-                if (!mSCManager.GetSelectedSerialNumber().Equals(serialNumberStr))
+                if (!mInstance.GetSelectedSerialNumber().Equals(serialNumberStr))
                 {
                     Reset();
                     return GetInstance(path);
                 }
 
-                return mSCManager;
+                return mInstance;
             }
             catch (SmartCardException)
             {
@@ -155,13 +155,13 @@ namespace dalnoRix.SELTATIA
         }
 
         /// <summary>
-        /// Resets SCManager, closing the card sessions that it opened.
+        /// Resets the instance, closing the card sessions that it opened.
         /// </summary>
         [MethodImpl(MethodImplOptions.Synchronized)]
         public static void Reset()
         {
-            if (mSCManager != null) mSCManager.CloseSessions();
-            mSCManager = null;
+            if (mInstance != null) mInstance.CloseSessions();
+            mInstance = null;
         }
 
         /// <summary>

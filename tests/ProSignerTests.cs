@@ -32,7 +32,7 @@ namespace dalnoRix.SELTATIA.Tests
         }
 
         private static void SetInstance(ProSigner signer) => typeof(ProSigner)
-            .GetField("mSCManager", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, signer);
+            .GetField("mInstance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, signer);
 
         [Fact]
         public void LicenceIsRefused()
