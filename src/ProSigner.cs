@@ -291,8 +291,6 @@ namespace dalnoRix.SELTATIA
                 var title = sertificate.getSubject().getCommonNameAttribute();
                 var tax_number = sertificate.getSubject().getSerialNumberAttribute();
 
-                var displayname = title;
-
                 log.Info("Terminal ekleme başlıyor");
 
 
@@ -302,7 +300,7 @@ namespace dalnoRix.SELTATIA
                 {
                     Title = title,
                     TaxNumber = tax_number,
-                    DisplayName = tax_number + " - " + displayname,
+                    DisplayName = tax_number + " - " + title,
                     Certificates = smartCardCertList[index],
                     EndDate = endDate.ToString(),
                     SlotID = "",
@@ -336,15 +334,13 @@ namespace dalnoRix.SELTATIA
                     var title = sertificate.getSubject().getCommonNameAttribute();
                     var tax_number = sertificate.getSubject().getSerialNumberAttribute();
 
-                    var displayname = title;
-
                     log.Info("2 Terminal ekleme başlıyor");
 
                     var new_obj = new Terminal
                     {
                         Title = title,
                         TaxNumber = tax_number,
-                        DisplayName = tax_number + " - " + displayname,
+                        DisplayName = tax_number + " - " + title,
                         Certificates = smartCardCertList[index],
                         EndDate = endDate.ToString(),
                         SlotID = "",
