@@ -38,8 +38,7 @@ namespace dalnoRix.SELTATIA
 
             // The signature is parsed from the file path, not from the document loaded above.
             var fileDocument = new tr.gov.tubitak.uekae.esya.api.xmlsignature.document.FileDocument(new FileInfo(xmlPath));
-            tr.gov.tubitak.uekae.esya.api.xmlsignature.XMLSignature signature;
-            signature = tr.gov.tubitak.uekae.esya.api.xmlsignature.XMLSignature.parse(fileDocument, ctx);
+            var signature = tr.gov.tubitak.uekae.esya.api.xmlsignature.XMLSignature.parse(fileDocument, ctx);
 
 
             var enveloped = false;
@@ -76,10 +75,10 @@ namespace dalnoRix.SELTATIA
             certificateValidationSystem.setBaseValidationTime(DateTime.UtcNow);
             var o = signature.QualifyingProperties.UnsignedSignatureProperties;
             var verificationResult = signature.verify();
-            // Items are inspected only when the overall result is not type 0. Each matching item
+            // Items are inspected only when the overall result is not VALID. Each matching item
             // forces the whole result to INVALID, and a later item can still overwrite that with
             // WARNING.
-            if (verificationResult.getResultType() != 0)
+            if (verificationResult.getResultType() != tr.gov.tubitak.uekae.esya.api.signature.ValidationResultType.VALID)
             {
                 for (int i = 0; i < verificationResult.getItemCount(); i++)
                 {
